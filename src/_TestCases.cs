@@ -1,0 +1,42 @@
+using System;
+using NUnit.Framework;
+
+using Bralerio.Shared.DataAccess;
+using Bralerio.Shared.Report;
+using Bralerio.Shared.VMGold;
+
+namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
+{
+	internal class _TestCases
+	{
+		private DataLib dataLib = null;
+		private string configFilePath = "";
+		private string dbSourceKey = "";
+
+		public _TestCases()
+		{
+			this.configFilePath = @"D:\BralerioDotNetWork\NewDev\VMGold\VMGMI\GUI\Web\MIEnterprise\";
+			this.dbSourceKey = "VMGSys";
+			
+			dataLib = new DataLib(dbSourceKey, this.configFilePath);
+		}
+
+				
+		[Test]
+		private void ProcessDirectCommission()
+		{
+			System.Int32 result=0;
+
+			CommissionPayableStmtMaster master = new CommissionPayableStmtMaster(this.dataLib);
+
+			ProcessParameters processParameters = new ProcessParameters();
+
+			processParameters.Add(new ProcessParameter("FromDate","01/Jan/2000"));
+			
+			processParameters.Add(new ProcessParameter("ToDate","27/Nov/2009"));
+
+			master.ProcessReportData(processParameters);
+			
+		}
+	}
+}
