@@ -124,8 +124,8 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
  
                 sqlString = DBSettings.AppDBName(dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".spRECommissionPayableStatement";
 
-                commPayableDataSet = new DataSet("CommPayaStmtSet");
                 commPayableDataSet = dataLibrary.ExecuteDataset(dbConnection, CommandType.StoredProcedure, sqlString, sqlParameters);
+                commPayableDataSet.DataSetName = "CommPayaStmtSet";
 
                 commPayableTable = commPayableDataSet.Tables[0];
                 commPayableTable.TableName = "CommPayaStmt";

@@ -217,8 +217,8 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 								strPolicyHldr + "','" + strInsurancecomp + "','" + strPolicyno + "','" + StartDate + "','" + EndDate + "','" + stRecordIDs.Replace("'", "''") + "'," +
 								incTransMaster + "," + Page_no + "," + Page_Size + "," + intOemployee + "," + intIType;
                 
-                dsRetval=new DataSet("REPremOutstandingDataSet");
                 dsRetval = dataLibrary.ExecuteDataset(conn, CommandType.Text, strCommand.ToString());
+                dsRetval.DataSetName = "REPremOutstandingDataSet";
 
                 strCommand = "EXECUTE " + DBSettings.AppDBName(dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner +
                                 ".spREPremiumOutstandingPremSche '" + strAgency + "','" + strBranch + "','" + strSalesChannel + "','" + strCustomerGroup + "','" +

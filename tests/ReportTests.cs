@@ -52,6 +52,7 @@ namespace Tests
         {
             DataSet dataSet = Run("CommissionPayableStmtMaster", "FromDate=01/Jan/2024", "ToDate=30/Jun/2024", "TempSalesChannel=1,2");
 
+            Assert.That(dataSet.DataSetName, Is.EqualTo("CommPayaStmtSet"));
             Assert.That(TableNames(dataSet), Is.EqualTo(new[] { "CommPayaStmt", "Table1" }));
             Assert.That(Keys(dataSet.Tables[0]), Is.EqualTo(new[] { 1, 2, 6, 10 }));
             // The direct rates in force from the first commission, 13/02/2024, to the last, 05/06/2024.
@@ -113,6 +114,7 @@ namespace Tests
         {
             DataSet dataSet = Run("PremiumOutstanding", "StartDate=01/Jan/2024", "EndDate=31/Dec/2024", "TempInsurerTable=1,3");
 
+            Assert.That(dataSet.DataSetName, Is.EqualTo("REPremOutstandingDataSet"));
             Assert.That(TableNames(dataSet), Is.EqualTo(new[] { "REPremOutstandingData", "TotalRowCount", "PremiumSchedule" }));
             Assert.That(Keys(dataSet.Tables[0]), Is.EqualTo(new[] { 1, 3, 6, 9, 10 }));
             Assert.That(Keys(dataSet.Tables[2]), Is.EqualTo(new[] { 1, 1, 3, 6, 9, 10 }));
