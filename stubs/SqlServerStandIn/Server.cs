@@ -73,13 +73,20 @@ namespace SqlServerStandIn
 
             if (commandType == CommandType.StoredProcedure)
             {
+                // Arguments bind by name.
                 string name = ObjectName(connection, text);
+                var procedure = Procedure(name);
                 Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (DbParameter parameter in parameters)
                 {
-                    arguments[parameter.ParameterName.TrimStart('@')] = parameter.Value;
+                    string argument = parameter.ParameterName.TrimStart('@');
+                    if (!procedure.Parameters.Contains(argument, StringComparer.OrdinalIgnoreCase))
+                    {
+                        throw new StandInException("Procedure or function " + name + " has no parameter named " + parameter.ParameterName + ".");
+                    }
+                    arguments[argument] = parameter.Value;
                 }
-                return Run(connection, name, Procedure(name), arguments);
+                return procedure.Body(new Call(connection, arguments)).ToList();
             }
             if ((match = Regex.Match(text, @"^IF\s+OBJECT_ID\('tempdb\.\.(#\w+)'\)\s+IS\s+NOT\s+NULL\s+DROP\s+TABLE\s+(#\w+)$", Syntax)).Success)
             {
@@ -127,7 +134,7 @@ namespace SqlServerStandIn
                 {
                     arguments[procedure.Parameters[index]] = Value(tokens[index], parameters);
                 }
-                return Run(connection, name, procedure, arguments);
+                return procedure.Body(new Call(connection, arguments)).ToList();
             }
             throw new StandInException("Incorrect syntax near '" + text.Split(' ')[0] + "'.");
         }
@@ -139,18 +146,6 @@ namespace SqlServerStandIn
                 throw new StandInException("Could not find stored procedure '" + name + "'.");
             }
             return procedure;
-        }
-
-        private static List<DataTable> Run(StandInConnection connection, string name, (string[] Parameters, Func<Call, DataTable[]> Body) procedure, Dictionary<string, object> arguments)
-        {
-            foreach (string argument in arguments.Keys)
-            {
-                if (!procedure.Parameters.Contains(argument, StringComparer.OrdinalIgnoreCase))
-                {
-                    throw new StandInException("Procedure or function " + name + " has no parameter named @" + argument + ".");
-                }
-            }
-            return procedure.Body(new Call(connection, arguments)).ToList();
         }
 
         // SELECT columns FROM table [alias] [INNER JOIN table alias ON a = b AND ...] [WHERE a = b AND ...]
