@@ -15,7 +15,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
 		public _TestCases()
 		{
-			this.configFilePath = @"D:\BralerioDotNetWork\NewDev\VMGold\VMGMI\GUI\Web\MIEnterprise\";
+			this.configFilePath = TestContext.Parameters.Get("ConfigFilePath", @"D:\BralerioDotNetWork\NewDev\VMGold\VMGMI\GUI\Web\MIEnterprise\");
 			this.dbSourceKey = "VMGSys";
 			
 			dataLib = new DataLib(dbSourceKey, this.configFilePath);
@@ -23,7 +23,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
 				
 		[Test]
-		private void ProcessDirectCommission()
+		public void ProcessDirectCommission()
 		{
 			System.Int32 result=0;
 
@@ -34,6 +34,11 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 			processParameters.Add(new ProcessParameter("FromDate","01/Jan/2000"));
 			
 			processParameters.Add(new ProcessParameter("ToDate","27/Nov/2009"));
+
+			// No sales channel, insurer or product chosen: the report reads each of these filters.
+			processParameters.Add(new ProcessParameter("TempSalesChannel",null));
+			processParameters.Add(new ProcessParameter("TempInsurer",null));
+			processParameters.Add(new ProcessParameter("TempProduct",null));
 
 			master.ProcessReportData(processParameters);
 			
