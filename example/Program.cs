@@ -49,8 +49,14 @@ namespace Example
 
         public static DataLib Connect()
         {
-            DbProviderFactories.RegisterFactory("SqlServerStandIn", SqlServerStandInFactory.Instance);
+            RegisterProvider();
             return new DataLib("VMGSys", AppContext.BaseDirectory);
+        }
+
+        // The provider name that the stand-in's Web.config gives.
+        public static void RegisterProvider()
+        {
+            DbProviderFactories.RegisterFactory("SqlServerStandIn", SqlServerStandInFactory.Instance);
         }
 
         // The neutral values, then the Name=Value pairs over them. Temp... names take comma-separated IDs.

@@ -1,11 +1,9 @@
 using System.Data;
-using System.Data.Common;
 using System.Linq;
 using Bralerio.Shared.DataAccess;
 using Bralerio.Shared.Report;
 using Example;
 using NUnit.Framework;
-using SqlServerStandIn;
 
 // Registers the stand-in as the host does, before any fixture, src/_TestCases.cs among them, makes its DataLib.
 [SetUpFixture]
@@ -14,7 +12,7 @@ public class Host
     [OneTimeSetUp]
     public void RegisterProvider()
     {
-        DbProviderFactories.RegisterFactory("SqlServerStandIn", SqlServerStandInFactory.Instance);
+        Program.RegisterProvider();
     }
 }
 
