@@ -31,7 +31,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
            
             DataSet policyDataSet;
 
-            DataTable dtable = null;
             DataView tempCustomerGroupTable = null;
             DataView tempPolicyHolderTable = null;
             DataView tempBranchTable = null;

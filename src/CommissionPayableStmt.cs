@@ -9,7 +9,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 {
     public class CommissionPayableStmtMaster : IProcessReportData
     {
-        CommonLib commonLibSQLDAL = null;
         DataLib dataLibrary = null;
 
         public CommissionPayableStmtMaster(DataLib dataLib)
@@ -43,7 +42,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
     class CommissionPayableStmt
     {
-        CommonLib commonLibSQLDAL = null;
         DataLib dataLibrary = null;
 
         internal CommissionPayableStmt(DataLib dataLib)

@@ -39,12 +39,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
             string strSpName = "";
             bool showLicData = false;
-            string strQuery = "";
-            StringBuilder polQuery = new StringBuilder();
-            StringBuilder polAddress = new StringBuilder();
-            StringBuilder polAdditional = new StringBuilder();
-            StringBuilder policyData = new StringBuilder();
-            StringBuilder licData = new StringBuilder();
             StringBuilder premiumShedule = new StringBuilder();
             string paraB = "";
             string paraE = "";
@@ -62,7 +56,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
                 if (Convert.ToBoolean(processParameters.Item("Intimation").Value.ToString()) == true)
                 {
-                    DataTable dtCoverageComments = new DataTable();
+                    DataTable dtCoverageComments = null;
                     dtCoverageComments = this.dataLibrary.GetDataTable("Select Introduction,Conclusion From " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".UXIntiMast Where Type = 'F' and IntiID = 19", CommandType.Text);
                     if (dtCoverageComments.Rows.Count > 0)
                     {
@@ -119,12 +113,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                 commonLibSQLDAL = null;
                 tempCustomerGroupTable = null;
                 tempPolicyHolderTable = null;
-                strQuery = null;
-                polQuery = null;
-                polAddress = null;
-                polAdditional = null;
-                policyData = null;
-                licData = null;
                 premiumShedule = null;
                 strSpName = null;
             }

@@ -38,7 +38,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 			#region "LOCAL VARIABLES"
 
 			DataSet				dsRetval;
-			DataTable			dataTable=null;
 			DataView			dvAgency=null;
 			DataView			dvBranch=null;		
 			DataView			dvCustomerGroup=null;		

@@ -37,7 +37,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 			#region "LOCAL VARIABLES"
 
 			DataSet				dsRetval;
-			DataTable			dataTable=null;
 			DataView			dvAgency=null;
 			DataView			dvBranch=null;		
 			DataView			dvSalesChannel=null;		
@@ -99,7 +98,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 				
 				if (Convert.ToBoolean((processParameters.Item("Intimation").Value).ToString()) == true)
 				{
-					remarkTable=new DataTable();
 					remarkTable=dataLibrary.GetDataTable("Select Introduction,Conclusion From " + DBSettings.AppDBName(dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + 
                                                             ".UXIntiMast Where Type = 'F' and IntiID = 2", CommandType.Text);
 				

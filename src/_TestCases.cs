@@ -25,8 +25,6 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 		[Test]
 		public void ProcessDirectCommission()
 		{
-			System.Int32 result=0;
-
 			CommissionPayableStmtMaster master = new CommissionPayableStmtMaster(this.dataLib);
 
 			ProcessParameters processParameters = new ProcessParameters();
