@@ -179,7 +179,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                     new SqlParameter("@PageSize", pageSize)
                 };
 
-                policyDataSet = this.dataLibrary.ExecuteDataset(dbConnection, CommandType.Text, strSpAnnuityStatementPara.ToString(), sqlParameters);
+                policyDataSet = this.dataLibrary.ExecuteDataset(dbConnection, CommandType.Text, strSpAnnuityStatementPara, sqlParameters);
 
                 policyDataSet.DataSetName = "REAnnuityStatementDataSet";
                 if (policyDataSet.Tables.Count > 0)

@@ -91,7 +91,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                 strSpName = "EXECUTE " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner
                     + ".spRELapsedPolicy '" + tempGroupTable + "','" + tempCustomerTable + "'" ;
 
-                reDataTable = this.dataLibrary.GetDataTable(dbConnection, strSpName.ToString(), "RELapsePolicyData");
+                reDataTable = this.dataLibrary.GetDataTable(dbConnection, strSpName, "RELapsePolicyData");
 
                 reDataSet = new DataSet("RELapsePolicyDataSet");
                 reDataSet.Tables.Add(reDataTable);

@@ -193,7 +193,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                     new SqlParameter("@PolicyStatus", tempByPolicyStaus)
                 };
 
-                polRegDataSet = this.dataLibrary.ExecuteDataset(dbConnection, CommandType.Text, strSpPolicyRegisterPara.ToString(), sqlParameters);
+                polRegDataSet = this.dataLibrary.ExecuteDataset(dbConnection, CommandType.Text, strSpPolicyRegisterPara, sqlParameters);
 
                 polRegDataSet.DataSetName = "REPolicyRegisterData";
                 if (polRegDataSet.Tables.Count > 0)

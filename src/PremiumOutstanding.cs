@@ -216,14 +216,14 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 								strPolicyHldr + "','" + strInsurancecomp + "','" + strPolicyno + "','" + StartDate + "','" + EndDate + "','" + stRecordIDs.Replace("'", "''") + "'," +
 								incTransMaster + "," + Page_no + "," + Page_Size + "," + intOemployee + "," + intIType;
                 
-                dsRetval = dataLibrary.ExecuteDataset(conn, CommandType.Text, strCommand.ToString());
+                dsRetval = dataLibrary.ExecuteDataset(conn, CommandType.Text, strCommand);
                 dsRetval.DataSetName = "REPremOutstandingDataSet";
 
                 strCommand = "EXECUTE " + DBSettings.AppDBName(dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner +
                                 ".spREPremiumOutstandingPremSche '" + strAgency + "','" + strBranch + "','" + strSalesChannel + "','" + strCustomerGroup + "','" +
 				strPolicyHldr + "','" + strInsurancecomp + "','" + StartDate + "','" + EndDate + "'";
 
-                dataTable = dataLibrary.GetDataTable(conn, strCommand.ToString(), "PremiumSchedule");
+                dataTable = dataLibrary.GetDataTable(conn, strCommand, "PremiumSchedule");
                 dsRetval.Tables.Add(dataTable);
 
                 if (dsRetval.Tables.Count > 0)
