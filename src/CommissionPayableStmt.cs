@@ -20,12 +20,12 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
         public DataSet ProcessReportData(ProcessParameters processParameters)
         {
-            CommissionPayableStmt commisPayableBLL = null;
+            CommissionPayableStmt commissionPayableStmt = null;
 
             try
             {
-                commisPayableBLL = new CommissionPayableStmt(this.dataLibrary);
-                return commisPayableBLL.ProcessReportData(processParameters);
+                commissionPayableStmt = new CommissionPayableStmt(this.dataLibrary);
+                return commissionPayableStmt.ProcessReportData(processParameters);
             }
             catch
             {
@@ -33,7 +33,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
             }
             finally
             {
-                commisPayableBLL = null;
+                commissionPayableStmt = null;
             }
         }
 

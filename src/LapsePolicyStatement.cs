@@ -39,7 +39,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
             string strSpName = "";
             bool showLicData = false;
-            StringBuilder premiumShedule = new StringBuilder();
+            StringBuilder premiumSchedule = new StringBuilder();
             string paraB = "";
             string paraE = "";
 
@@ -96,12 +96,12 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                 reDataSet = new DataSet("RELapsePolicyDataSet");
                 reDataSet.Tables.Add(reDataTable);
 
-                premiumShedule.Append(" SELECT PS.PoliKey,PS.DueDate,PS.InstPrem ");
-                premiumShedule.Append(" FROM  " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".UXPoliPremSche PS");
-                premiumShedule.Append(" INNER JOIN " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".vwPolicyDetails P ON PS.DueDate=P.FupDate AND PS.PoliKey = P.PoliKey");
+                premiumSchedule.Append(" SELECT PS.PoliKey,PS.DueDate,PS.InstPrem ");
+                premiumSchedule.Append(" FROM  " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".UXPoliPremSche PS");
+                premiumSchedule.Append(" INNER JOIN " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner + ".vwPolicyDetails P ON PS.DueDate=P.FupDate AND PS.PoliKey = P.PoliKey");
 
 
-                reDataTable = this.dataLibrary.GetDataTable(dbConnection, premiumShedule.ToString(), "PremiumSchedule");
+                reDataTable = this.dataLibrary.GetDataTable(dbConnection, premiumSchedule.ToString(), "PremiumSchedule");
                 reDataSet.Tables.Add(reDataTable);
             }
             catch (SystemException sysExp)
@@ -113,7 +113,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                 commonLibSQLDAL = null;
                 tempCustomerGroupTable = null;
                 tempPolicyHolderTable = null;
-                premiumShedule = null;
+                premiumSchedule = null;
                 strSpName = null;
             }
 

@@ -52,7 +52,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
             string tempAgency = "";
             string tempSaleChannelBranch = "";
             string policyNumberTempTable = "";
-            string tempByPolicyStaus = "";
+            string tempByPolicyStatus = "";
 
             string strSpPolicyRegisterPara = "";
             string whereClause = string.Empty;
@@ -155,7 +155,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
 
                 if (tempPolStatus != null && tempPolStatus.Count != 0)
                 {
-                    tempByPolicyStaus = commonLibSQLDAL.CreateTempTable(dbConnection, "TempPolicyStatusTable", tempPolStatus, "LookUpID");
+                    tempByPolicyStatus = commonLibSQLDAL.CreateTempTable(dbConnection, "TempPolicyStatusTable", tempPolStatus, "LookUpID");
                 }
                 else
                 {
@@ -168,7 +168,7 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                     endDate = Convert.ToDateTime(endDate).ToString("dd/MMM/yyyy");
                 }
 
-                byte iRepTyep = (byte)rptType;
+                byte iRepType = (byte)rptType;
 
                 strSpPolicyRegisterPara = "EXECUTE " + DBSettings.AppDBName(this.dataLibrary.DBInUse) + "." + DBSettings.DBObjectOwner
                     + ".spREPolicyRegister @Agency,@SaleChannelBranch,@SaleChannel,@Group,@PolicyHolder,@Insurer,@Product,@StartDate,@EndDate,"
@@ -185,12 +185,12 @@ namespace Bralerio.AppServices.DataAccess.SQLServerDAL.VMGold.MI
                     new SqlParameter("@Product", TempProductTable),
                     new SqlParameter("@StartDate", startDate),
                     new SqlParameter("@EndDate", endDate),
-                    new SqlParameter("@ReportType", iRepTyep),
+                    new SqlParameter("@ReportType", iRepType),
                     new SqlParameter("@PageNumber", pageNumber),
                     new SqlParameter("@PageSize", pageSize),
                     new SqlParameter("@PolicyNumber", policyNumberTempTable),
                     new SqlParameter("@WhereClause", whereClause),
-                    new SqlParameter("@PolicyStatus", tempByPolicyStaus)
+                    new SqlParameter("@PolicyStatus", tempByPolicyStatus)
                 };
 
                 polRegDataSet = this.dataLibrary.ExecuteDataset(dbConnection, CommandType.Text, strSpPolicyRegisterPara, sqlParameters);
